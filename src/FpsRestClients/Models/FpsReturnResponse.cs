@@ -1,0 +1,6 @@
+namespace FpsRestClients.Models
+{
+    public class FpsReturnResponse : FpsResponseBase
+    {
+    }
+}

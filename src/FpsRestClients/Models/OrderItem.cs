@@ -1,0 +1,11 @@
+using Newtonsoft.Json;
+
+namespace FpsRestClients.Models
+{
+    public class OrderItem
+    {
+        [JsonProperty("title")] public string Title { get; set; }
+        [JsonProperty("amount")] public decimal Amount { get; set; }
+        [JsonProperty("price")] public decimal Price { get; set; }
+    }
+}
