@@ -169,13 +169,14 @@ namespace FpsServer
             var operation = Find(saleToken);
             if (operation == null)
                 return Fail(FpsResponseCodeError.OperationNotFound);
+            var pending = operation.IsPending;
             var paid = operation.State == State.Paid || operation.State == State.Returned;
             return new FpsCheckPaymentResponse
             {
                 Code = FpsResponseCode.Ok,
                 SaleToken = saleToken,
-                Status = (short)(operation.IsPending ? 0 : 1),
-                Result = operation.IsPending ? (bool?)null : paid,
+                Status = (short)(pending ? 0 : 1),
+                Result = pending ? (bool?)null : paid,
                 DataPay = paid ? new DataPay
                 {
                     StartCost = operation.Purchases.Sum(i => i.Amount * i.Price),
