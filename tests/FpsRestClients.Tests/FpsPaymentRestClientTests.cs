@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using Xunit;
 
 namespace FpsRestClients.Tests
@@ -132,10 +133,30 @@ namespace FpsRestClients.Tests
         }
 
         [Fact]
+        public void Execute_LogsNonJsonResponseAsIs()
+        {
+            var gatewayUrl = FreeUrl();
+            using var gateway = new HttpListener();
+            gateway.Prefixes.Add(gatewayUrl.ToString());
+            gateway.Start();
+            // Шлюз отвечает HTML-страницей вместо JSON
+            gateway.GetContextAsync().ContinueWith(i =>
+            {
+                var bytes = Encoding.UTF8.GetBytes("<html>502 Bad Gateway</html>");
+                i.Result.Response.StatusCode = 502;
+                i.Result.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                i.Result.Response.Close();
+            });
+            Client(gatewayUrl).Cancel();
+            Assert.Contains("502 Bad Gateway", Property(Assert.Single(events), "Response"));
+        }
+
+        [Fact]
         public void Execute_LogsErrorWhenServerDoesNotAnswer()
         {
-            Client(FreeUrl()).Cancel();
-            var logEvent = Assert.Single(events, i => i.Level == LogEventLevel.Error);
+            var cancelled = Client(FreeUrl()).Cancel();
+            Assert.Equal(FpsResponseCode.Error, cancelled.Code);
+            var logEvent = Assert.Single(events, i => i.Level == LogEventLevel.Error && i.Properties.ContainsKey("Request"));
             Assert.NotNull(logEvent.Exception);
         }
     }

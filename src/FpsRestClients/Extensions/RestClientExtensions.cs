@@ -75,7 +75,7 @@ namespace FpsRestClients.Extensions
                 var responseToLog = new JsonResponse
                 {
                     StatusCode = response?.StatusCode,
-                    Content = JsonConvert.DeserializeObject(response?.Content ?? "{}"),
+                    Content = ParseContent(response?.Content),
                     Headers = response?.Headers?.ToDictionary(
                         header => header.Name,
                         header => header.Value),
@@ -104,6 +104,21 @@ namespace FpsRestClients.Extensions
                 {
                     logger?.Information(message, method, path, requestFormatted, responseFormatted);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Content ответа в JSON; ответ не в JSON (например, HTML-страница шлюза) логируется как есть
+        /// </summary>
+        private static object ParseContent(string content)
+        {
+            try
+            {
+                return JsonConvert.DeserializeObject(content ?? "{}");
+            }
+            catch (JsonException)
+            {
+                return content;
             }
         }
     }

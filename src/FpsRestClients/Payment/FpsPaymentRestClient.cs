@@ -27,6 +27,8 @@ namespace FpsRestClients.Payment
             RestClient.BaseUrl = Settings.Server;
             RestClient.Authenticator = new FpsAuthenticator(Settings.ApiKey, Settings.UserToken);
             RestClient.Timeout = (int)TimeSpan.FromSeconds(3).TotalMilliseconds;
+            // Ошибки сети, тайм-аут и ошибки разбора ответа бросаются, чтобы методы вернули свой ответ FpsResponseCode.Error
+            RestClient.ThrowOnAnyError = true;
             ServicePointManager.UseNagleAlgorithm = false;
         }
 
