@@ -83,7 +83,7 @@ namespace FpsRestClients.Extensions
                     Uri = response?.ResponseUri
                 };
                 var method = request.Method.ToString();
-                var path = client.BuildUri(request).AbsolutePath.ToString();
+                var path = client.BuildUri(request).AbsolutePath;
                 if (response?.Content?.Length > 1000)
                 {
                     var guid = Guid.NewGuid();
@@ -95,7 +95,7 @@ namespace FpsRestClients.Extensions
                 }
                 var requestFormatted = JsonConvert.SerializeObject(requestToLog, Formatting.Indented); // Полный формат запроса
                 var responseFormatted = JsonConvert.SerializeObject(responseToLog, Formatting.Indented); // Полный формат ответа запроса
-                var message = ("{Method} {Path}\n\n{Request}\n\n{Response}");
+                var message = "{Method} {Path}\n\n{Request}\n\n{Response}";
                 if(response?.ErrorException != null)
                 {
                     logger?.Error(response.ErrorException, message, method, path, requestFormatted, responseFormatted);
