@@ -66,8 +66,8 @@ namespace FpsRestClients.Extensions
                     Parameters = request.Parameters?
                         .Where(i => i.Type != ParameterType.RequestBody && i.Type != ParameterType.HttpHeader)
                         .ToDictionary(
-                            parametr => parametr.Name,
-                            parametr => parametr.Value
+                            parameter => parameter.Name,
+                            parameter => parameter.Value
                         ),
                     // Тело запроса
                     Body = JsonConvert.DeserializeObject(request.Body?.Value?.ToString() ?? "{}")

@@ -14,7 +14,7 @@ namespace FpsRestClients.Payment
         private const string PaymentCreatePath = "api/s1/operation/create";
         private const string PaymentCancelPath = "api/s1/operation/cancel";
         private const string PaymentReturnPath = "api/s1/operation/return";
-        private const string PaymentChekStatusPath = "/operation/result";
+        private const string PaymentCheckStatusPath = "/operation/result";
         public ILogger Logger { get; set; }
         public IRestClient RestClient { get; set; }
         public FpsSettings Settings { get; }
@@ -123,7 +123,7 @@ namespace FpsRestClients.Payment
             {
                 var request = new RestRequest
                 {
-                    Resource = PaymentChekStatusPath,
+                    Resource = PaymentCheckStatusPath,
                     Method = Method.GET,
                 }.AddQueryParameter("sale_token", saleToken);
                 return RestClient.Execute<FpsCheckPaymentResponse>(request, Logger).Data;
